@@ -70,15 +70,18 @@ public class RuleTests
 		ind.TimerAudioAlert = true;
 		ind.TimerAlertSound = wav;
 		historical.Add(ind, false);
+		At(9, 31, 45);
 		historical.Run(TimeSpan.FromSeconds(40), false);
 		Assert.Empty(historical.Sounds);
 
 		ChartHost missing = Chart((int) BarsPeriodType.Minute, 1).With(14, 100, 101, 101, 102);
 		Start(missing, "TimerAudioAlert=true", "TimerAlertSound=" + wav + ".missing");
 		At(9, 31, 45);
+		var frames = new System.Collections.Generic.List<string>();
+		missing.Drawn += f => frames.Add(string.Join(" ", Texts(f)) + (f.Any(l => l.Contains("r13 #FF8C00FF")) ? " warning" : ""));
 		missing.Run(TimeSpan.FromSeconds(10), false);
 		Assert.Empty(missing.Sounds);
-		Assert.Contains(missing.Render(), l => l.StartsWith("FillEllipse") && l.Contains("r13 #FF8C00FF"));
+		Assert.Contains("0:10 to close warning", frames); // the tick whose sound failed still redraws
 	}
 
 	[Fact]
