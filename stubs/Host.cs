@@ -11,6 +11,7 @@ using System.Linq;
 using NinjaTrader.Cbi;
 using NinjaTrader.Data;
 using NinjaTrader.NinjaScript;
+using NinjaTrader.NinjaScript.Indicators;
 using SharpDX.Direct2D1;
 
 namespace NinjaTrader.Gui.Chart

@@ -9,6 +9,7 @@ using NinjaTrader.Cbi;
 using NinjaTrader.Data;
 using NinjaTrader.Gui;
 using NinjaTrader.Gui.Chart;
+using NinjaTrader.NinjaScript.Indicators;
 
 namespace NinjaTrader.NinjaScript
 {
@@ -44,6 +45,18 @@ namespace NinjaTrader.NinjaScript
 		public double this[int barsAgo] => get(owner.CurrentBar - barsAgo);
 	}
 
+	/// <summary>The host's converter for indicators: it lists the component's own properties.</summary>
+	public class IndicatorBaseConverter : TypeConverter
+	{
+		public override bool GetPropertiesSupported(ITypeDescriptorContext context) => true;
+
+		public override PropertyDescriptorCollection GetProperties(ITypeDescriptorContext context, object value, Attribute[] attributes)
+			=> TypeDescriptor.GetProperties(value, attributes);
+	}
+}
+
+namespace NinjaTrader.NinjaScript.Indicators
+{
 	public abstract class Indicator
 	{
 		internal ChartHost Host;
@@ -119,15 +132,6 @@ namespace NinjaTrader.NinjaScript
 
 		/// <summary>Has the chart draw a new frame.</summary>
 		public void ForceRefresh() => Host?.Render();
-	}
-
-	/// <summary>The host's converter for indicators: it lists the component's own properties.</summary>
-	public class IndicatorBaseConverter : TypeConverter
-	{
-		public override bool GetPropertiesSupported(ITypeDescriptorContext context) => true;
-
-		public override PropertyDescriptorCollection GetProperties(ITypeDescriptorContext context, object value, Attribute[] attributes)
-			=> TypeDescriptor.GetProperties(value, attributes);
 	}
 }
 
