@@ -92,7 +92,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 		{
 			PropertyDescriptorCollection properties = base.GetProperties(context, component, attrs);
 			TSBarStatus indicator = component as TSBarStatus;
-			if (indicator == null || properties == null)
+			if (indicator == null)
 				return properties;
 
 			// The collection handed back may be read-only, so the shown ones are copied out.

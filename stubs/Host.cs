@@ -62,7 +62,6 @@ namespace NinjaTrader.Gui.Chart
 			indicator.ChartControl = ChartControl;
 			indicator.ChartBars = ChartBars;
 			indicator.ChartPanel = ChartPanel;
-			indicator.RenderTarget = RenderTarget;
 			ChartBars.ToIndex = Bars.Count - 1;
 			indicator.SetState(State.Configure);
 			indicator.SetState(State.DataLoaded);
@@ -102,9 +101,10 @@ namespace NinjaTrader.Gui.Chart
 			}
 			if (prices.Count == 0)
 				return;
-			double pad = Math.Max((prices.Max() - prices.Min()) * 0.1, Instrument.MasterInstrument.TickSize * 4);
-			ChartScale.MinValue = prices.Min() - pad;
-			ChartScale.MaxValue = prices.Max() + pad;
+			double min = prices.Min(), max = prices.Max();
+			double pad = Math.Max((max - min) * 0.1, Instrument.MasterInstrument.TickSize * 4);
+			ChartScale.MinValue = min - pad;
+			ChartScale.MaxValue = max + pad;
 		}
 
 		/// <summary>Runs the chart's dispatcher for a while; a replay's clock runs on with it.</summary>

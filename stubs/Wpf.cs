@@ -49,7 +49,7 @@ namespace System.Windows.Threading
 				while (queue.Count > 0)
 					queue.Dequeue()();
 				DispatcherTimer next = timers.Where(t => t.Due <= end).OrderBy(t => t.Due).FirstOrDefault();
-				TimeSpan to = next == null ? end : next.Due < Elapsed ? Elapsed : next.Due;
+				TimeSpan to = next == null ? end : next.Due;
 				TimeSpan wait = to - start - watch.Elapsed;
 				if (realTime && wait > TimeSpan.Zero)
 					global::System.Threading.Thread.Sleep(wait);

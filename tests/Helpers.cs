@@ -25,8 +25,8 @@ static class Helpers
 	public static TSBarStatus Start(ChartHost chart, params string[] settings)
 	{
 		TSBarStatus indicator = ChartHost.Create<TSBarStatus>();
-		foreach (string setting in settings)
-			PropertiesDialog.Set(indicator, setting.Split('=')[0], setting.Split('=')[1]);
+		foreach (string[] setting in settings.Select(s => s.Split(new[] { '=' }, 2)))
+			PropertiesDialog.Set(indicator, setting[0], setting[1]);
 		chart.Add(indicator);
 		return indicator;
 	}
