@@ -15,7 +15,7 @@ using NinjaTrader.NinjaScript.Indicators.DorleBex;
 
 static class Program
 {
-	const string Usage = "usage: BARS.csv [--period TYPE|ID] [--value N] [--value2 N] [--base N] [--tick X] [--reset] "
+	const string Usage = "usage: BARS.csv [--period TYPE|ID] [--value N] [--value2 N] [--tick X] [--reset] "
 		+ "[--live SECONDS] [--replay \"yyyy-MM-dd HH:mm:ss\"] [Property=Value ...]";
 	static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
@@ -51,7 +51,6 @@ static class Program
 				case "--period": period.BarsPeriodType = (BarsPeriodType) Enum.Parse(typeof(BarsPeriodType), Next(), true); break;
 				case "--value": period.Value = int.Parse(Next(), Inv); break;
 				case "--value2": period.Value2 = int.Parse(Next(), Inv); break;
-				case "--base": period.BaseBarsPeriodValue = int.Parse(Next(), Inv); break;
 				case "--tick": tick = double.Parse(Next(), Inv); break;
 				case "--reset": reset = true; break;
 				case "--live": live = int.Parse(Next(), Inv); break;

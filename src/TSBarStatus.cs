@@ -176,7 +176,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 					// Math.Max keeps every size and step at least one tick, even for a zero period
 					// value.
 					barSizePrice  = Math.Max(1, BarsPeriod.Value) * TickSize;
-					stepPrice     = Math.Max(1, BarsPeriod.BaseBarsPeriodValue) * TickSize;
+					stepPrice     = Math.Max(1, BarsPeriod.Value2) * TickSize;
 				}
 				else if (typeId == NinZaRenkoTypeId)
 				{

@@ -144,7 +144,6 @@ namespace NinjaTrader.Data
 		public BarsPeriodType BarsPeriodType { get; set; }
 		public int Value { get; set; }
 		public int Value2 { get; set; }
-		public int BaseBarsPeriodValue { get; set; }
 		public override string ToString() => Value + " " + BarsPeriodType;
 	}
 

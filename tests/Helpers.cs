@@ -10,8 +10,8 @@ using NinjaTrader.NinjaScript.Indicators.DorleBex;
 
 static class Helpers
 {
-	public static ChartHost Chart(int type, int value, int value2 = 0, int baseValue = 0, double tick = 0.25) =>
-		new ChartHost(new BarsPeriod { BarsPeriodType = (BarsPeriodType) type, Value = value, Value2 = value2, BaseBarsPeriodValue = baseValue }, tick);
+	public static ChartHost Chart(int type, int value, int value2 = 0, double tick = 0.25) =>
+		new ChartHost(new BarsPeriod { BarsPeriodType = (BarsPeriodType) type, Value = value, Value2 = value2 }, tick);
 
 	/// <summary>Adds bars (open, close pairs) one minute apart on a day of December 2026.</summary>
 	public static ChartHost With(this ChartHost chart, int day, params double[] openClose)

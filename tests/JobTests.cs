@@ -23,7 +23,7 @@ public class JobTests
 	[InlineData(20822)]
 	public void SaberAndRsrLevelsFollowThePreviousBar(int type)
 	{
-		TSBarStatus ind = Start(Chart(type, 8, 0, 4).With(14, 100.13, 101, 101, 102, 102, 101, 101, 100), "LevelCount=3");
+		TSBarStatus ind = Start(Chart(type, 8, 4).With(14, 100.13, 101, 101, 102, 102, 101, 101, 100), "LevelCount=3");
 		Assert.Equal("102.25 103.25 104.25 98.25 97.25 96.25", Levels(ind, 0)); // session start: the open, to the tick
 		Assert.Equal("102 103 104 98 97 96", Levels(ind, 1));
 		Assert.Equal("103 104 105 99 98 97", Levels(ind, 2));
@@ -33,7 +33,7 @@ public class JobTests
 	[Fact]
 	public void NinZaRenkoStepsByValue2()
 	{
-		TSBarStatus ind = Start(Chart(12345, 8, 4, 2).With(14, 100, 101, 101, 102), "LevelCount=2");
+		TSBarStatus ind = Start(Chart(12345, 8, 4).With(14, 100, 101, 101, 102), "LevelCount=2");
 		Assert.Equal("102 103 - 98 97 -", Levels(ind, 1));
 	}
 
@@ -50,7 +50,7 @@ public class JobTests
 	[Fact]
 	public void NumberOfBarsResetsAndSkipsTheOtherSlots()
 	{
-		ChartHost c = Chart(20821, 8, 0, 4).With(14, 100, 101, 101, 102);
+		ChartHost c = Chart(20821, 8, 4).With(14, 100, 101, 101, 102);
 		TSBarStatus ind = Start(c, "LevelCount=2");
 		Assert.Equal("102 103 - 98 97 -", Levels(ind, 1));
 		Assert.Equal(new[] { "▲", "102.00", "0t", "▲ 2", "103.00", "4t", "▼", "98.00", "16t", "▼ 2", "97.00", "20t" }, Texts(c.Render()));
@@ -73,7 +73,7 @@ public class JobTests
 	[Fact]
 	public void LevelLinesRunFromTheFormingBarToTheRightEdge()
 	{
-		ChartHost c = Chart(20821, 8, 0, 4).With(14, 100, 101, 101, 102);
+		ChartHost c = Chart(20821, 8, 4).With(14, 100, 101, 101, 102);
 		Start(c, "LevelCount=3", "ShowZones=false", "ShowLabels=false");
 		var lines = c.Render().Where(l => l.StartsWith("DrawLine 695,")).ToList();
 		Assert.Equal(8, lines.Count);
@@ -95,7 +95,7 @@ public class JobTests
 	[Fact]
 	public void ZonesFillFromTheCloseToLevelOne()
 	{
-		ChartHost c = Chart(20821, 8, 0, 4).With(14, 100, 101, 101, 101.5);
+		ChartHost c = Chart(20821, 8, 4).With(14, 100, 101, 101, 101.5);
 		TSBarStatus ind = Start(c, "ZoneOpacity=50");
 		var frame = c.Render();
 		int up = c.ChartScale.GetYByValue(102), close = c.ChartScale.GetYByValue(101.5), down = c.ChartScale.GetYByValue(98);
@@ -108,7 +108,7 @@ public class JobTests
 	[Fact]
 	public void TrailStepsThroughPastLevelOneValues()
 	{
-		ChartHost c = Chart(20821, 8, 0, 4).With(14, 100, 101, 101, 102, 102, 103);
+		ChartHost c = Chart(20821, 8, 4).With(14, 100, 101, 101, 102, 102, 103);
 		TSBarStatus ind = Start(c, "ShowTrail=true");
 		var frame = c.Render();
 		int y102 = c.ChartScale.GetYByValue(102), y103 = c.ChartScale.GetYByValue(103);
@@ -122,7 +122,7 @@ public class JobTests
 	[Fact]
 	public void LabelsNameThePriceAndTheTickDistance()
 	{
-		ChartHost c = Chart(20821, 8, 0, 4).With(14, 100, 101, 101, 101.5);
+		ChartHost c = Chart(20821, 8, 4).With(14, 100, 101, 101, 101.5);
 		TSBarStatus ind = Start(c, "LevelCount=2");
 		var frame = c.Render();
 		Assert.Equal(new[] { "▲", "102.00", "2t", "▲ 2", "103.00", "6t", "▼", "98.00", "14t", "▼ 2", "97.00", "18t" }, Texts(frame));
@@ -232,7 +232,7 @@ public class JobTests
 	[Fact]
 	public void SeriesHoldThePlottedLevelsAndBarCloseIsSwitched()
 	{
-		TSBarStatus ind = Start(Chart(20821, 8, 0, 4).With(14, 100, 101, 101, 102), "LevelCount=3", "Calculate=OnBarClose");
+		TSBarStatus ind = Start(Chart(20821, 8, 4).With(14, 100, 101, 101, 102), "LevelCount=3", "Calculate=OnBarClose");
 		Assert.Equal(Calculate.OnPriceChange, ind.Calculate);
 		Assert.Equal(new double[] { 102, 103, 104, 98, 97, 96 },
 			new[] { ind.UpBar1, ind.UpBar2, ind.UpBar3, ind.DownBar1, ind.DownBar2, ind.DownBar3 }.Select(s => s.GetValueAt(1)));
@@ -241,7 +241,7 @@ public class JobTests
 	[Fact]
 	public void DrawingSurvivesANewRenderTargetAndPrintsAnErrorOnce()
 	{
-		ChartHost c = Chart(20821, 8, 0, 4).With(14, 100, 101, 101, 102);
+		ChartHost c = Chart(20821, 8, 4).With(14, 100, 101, 101, 102);
 		Start(c);
 		var good = c.Render();
 		c.NewRenderTarget();

@@ -15,11 +15,11 @@ public class RuleTests
 	[Fact]
 	public void SaberSessionStartAndZeroPeriodValues()
 	{
-		ChartHost reset = Chart(20821, 8, 0, 4).With(14, 100, 101, 101, 102).With(15, 103, 104);
+		ChartHost reset = Chart(20821, 8, 4).With(14, 100, 101, 101, 102).With(15, 103, 104);
 		reset.Bars.IsResetOnNewTradingDay = true;
 		Assert.Equal("105 - - 101 - -", Levels(Start(reset), 2)); // from the new session's open
-		Assert.Equal("103 - - 99 - -", Levels(Start(Chart(20821, 8, 0, 4).With(14, 100, 101, 101, 102).With(15, 103, 104)), 2));
-		Assert.Equal("101.25 - - 100.75 - -", Levels(Start(Chart(20821, 0, 0, 0).With(14, 100, 101, 101, 101.25)), 1)); // one tick each
+		Assert.Equal("103 - - 99 - -", Levels(Start(Chart(20821, 8, 4).With(14, 100, 101, 101, 102).With(15, 103, 104)), 2));
+		Assert.Equal("101.25 - - 100.75 - -", Levels(Start(Chart(20821, 0, 0).With(14, 100, 101, 101, 101.25)), 1)); // one tick each
 	}
 
 	[Fact]
@@ -101,7 +101,7 @@ public class RuleTests
 	[Fact]
 	public void LabelTooCloseToThePreviousOneIsSkipped()
 	{
-		ChartHost c = Chart(20821, 8, 0, 4).With(14, 100, 101, 101, 101.5);
+		ChartHost c = Chart(20821, 8, 4).With(14, 100, 101, 101, 101.5);
 		Start(c, "LevelCount=3", "LabelFontSize=32");
 		string[] texts = Texts(c.Render());
 		Assert.Contains("▲ 3", texts);
