@@ -475,7 +475,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 						continue;
 
 					SharpDX.Direct2D1.Brush accent = dxPlot[idx];
-					float lineW = Math.Max(1, (float) ((Stroke) Plots[idx]).Width);
+					float lineW = Math.Max(1, Plots[idx].Width);
 
 					// The level extends from the active bar to the panel edge. Current (lvl 0)
 					// is solid with a soft underglow; next bars are progressively lighter and
@@ -874,7 +874,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 
 				if (tetherOnScreen)
 				{
-					float tw = Math.Max(1, (float) ((Stroke) Plots[0]).Width);
+					float tw = Math.Max(1, Plots[0].Width);
 					float ry = (float) Math.Round(closeY);
 					SharpDX.Vector2 a = new SharpDX.Vector2(Math.Max(panelX, curBarX - barHalf), ry), b = new SharpDX.Vector2(drawX - 5, ry);
 					line.Opacity = 0.18f; RenderTarget.DrawLine(a, b, line, tw + 5f);
