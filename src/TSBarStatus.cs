@@ -20,7 +20,6 @@ using SharpDX;
 using SharpDX.Direct2D1;
 using SharpDX.DirectWrite;
 using DxColor = SharpDX.Color;
-using DxSize = SharpDX.Size2F;
 using DxTextFormat = SharpDX.DirectWrite.TextFormat;
 #endregion
 
